@@ -74,7 +74,8 @@ namespace DraraTia
     {
         public static string GetConnStr()
         {
-            string connStr;
+            string connStr = System.Environment.GetEnvironmentVariable("DRARATIA_CONNSTR");
+            if (!string.IsNullOrEmpty(connStr)) return connStr;
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 connStr = "server=localhost;user id=root;password=<password>;database=dalsaraproductlines; pooling=true;";
