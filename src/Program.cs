@@ -40,7 +40,8 @@ namespace DraraTia
         {
             services.AddControllers();
             services.AddDistributedMemoryCache();
-            services.AddSession();
+            // 跨站请求不带会话 Cookie，账户与配置的修改须由本站页面发出
+            services.AddSession(options => options.Cookie.SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Strict);
         }
 
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env)

@@ -9,6 +9,8 @@ CREATE TABLE IF NOT EXISTS usermanagement (
     realname VARCHAR(64) NOT NULL,
     phone VARCHAR(64) NOT NULL
 );
+-- Id 1 is the default administrator (UserManagement/deleteUser keeps it); the account pages need a login.
+INSERT IGNORE INTO usermanagement (Id, username, password, userrights, realname, phone) VALUES (1, 'admin', 'admin', 'admin', '默认管理员', '');
 
 CREATE TABLE IF NOT EXISTS productlines (
     Id INT AUTO_INCREMENT PRIMARY KEY,

@@ -25,7 +25,7 @@ namespace DraraTia.Controllers
 
             string connStr = WebConStr.GetConnStr();
             string strSql = "SELECT * FROM productlines ORDER BY Id";          // 查询SQL
-            MySqlConnection conn = new MySqlConnection(connStr);
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
@@ -56,7 +56,7 @@ namespace DraraTia.Controllers
 
             string connStr = WebConStr.GetConnStr();
             string strSql = "SELECT * FROM productlines WHERE plantname=@plantName ORDER BY Id";          // 查询SQL
-            MySqlConnection conn = new MySqlConnection(connStr);
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();

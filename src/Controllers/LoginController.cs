@@ -52,7 +52,17 @@ namespace DraraTia.Controllers
             string sc = HttpContext.Request.Form["sc"].ToString();
             string landing = HttpContext.Request.Form["lk"].ToString();
 
-            if (username != null && password != null && userrights != null && realname != null && phone != null)
+            // 用户名、密码和权限须与账户表一致
+            DataSet myDataSet = new DataSet();
+            using (MySqlConnection conn = new MySqlConnection(WebConStr.GetConnStr()))
+            {
+                MySqlDataAdapter sda = new MySqlDataAdapter("SELECT * FROM usermanagement WHERE username=@userName", conn);
+                sda.SelectCommand.Parameters.AddWithValue("@userName", username);
+                sda.Fill(myDataSet);
+            }
+            DataRowCollection rows = myDataSet.Tables[0].Rows;
+            if (username != null && password != null && userrights != null && realname != null && phone != null
+                && rows.Count > 0 && rows[0][2].ToString() == password && rows[0][3].ToString() == userrights)
             {
                 HttpContext.Session.SetString("username", username);
                 HttpContext.Session.SetString("password", password);
@@ -78,7 +88,7 @@ namespace DraraTia.Controllers
             string connStr = WebConStr.GetConnStr();
 
             string strSql = "SELECT * FROM usermanagement WHERE username=@userName";          // 查询SQL
-            MySqlConnection conn = new MySqlConnection(connStr);
+            using MySqlConnection conn = new MySqlConnection(connStr);
             conn.Open();
             MySqlDataAdapter sda = new MySqlDataAdapter(strSql, conn);
             sda.SelectCommand.Parameters.AddWithValue("@userName", userName);
@@ -127,7 +137,7 @@ namespace DraraTia.Controllers
         {
             String strResult;
             string connStr = WebConStr.GetConnStr();
-            MySqlConnection conn = new MySqlConnection(connStr);
+            using MySqlConnection conn = new MySqlConnection(connStr);
             string strSql = "";
             strSql = "SELECT Id FROM realdata ORDER BY Id DESC LIMIT 1";
             string strTime1 = "";

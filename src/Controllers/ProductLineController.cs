@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
@@ -20,6 +21,7 @@ namespace DraraTia.Controllers
         [HttpPost]
         public string updateProductLines()
         {
+            if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             int lineNumber = int.Parse(HttpContext.Request.Form["lineNumber"].ToString());
             StringBuilder strRes = new StringBuilder();
 
@@ -27,7 +29,7 @@ namespace DraraTia.Controllers
             {
                 string connStr = WebConStr.GetConnStr();
                 string strSql = "TRUNCATE TABLE productlines";
-                MySqlConnection conn = new MySqlConnection(connStr);
+                using MySqlConnection conn = new MySqlConnection(connStr);
                 try
                 {
                     conn.Open();
@@ -64,7 +66,7 @@ namespace DraraTia.Controllers
 
             string connStr1 = WebConStr.GetConnStr();
             string strSql1 = "TRUNCATE TABLE productlines";
-            MySqlConnection conn1 = new MySqlConnection(connStr1);
+            using MySqlConnection conn1 = new MySqlConnection(connStr1);
             try
             {
                 conn1.Open();
@@ -114,13 +116,14 @@ namespace DraraTia.Controllers
         [HttpPost]
         public string saveConfigServer()
         {
+            if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             StringBuilder strRes = new StringBuilder();
             string terminalIP = (string)HttpContext.Request.Form["terminalIP"];
             string terminalPort = (string)HttpContext.Request.Form["terminalPort"];
 
             string connStr = WebConStr.GetConnStr();
             string strSql = "TRUNCATE TABLE server";
-            MySqlConnection conn = new MySqlConnection(connStr);
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
@@ -160,7 +163,7 @@ namespace DraraTia.Controllers
 
             string connStr = WebConStr.GetConnStr();
             string strSql = "SELECT * FROM productlines ORDER BY Id";          // 查询SQL
-            MySqlConnection conn = new MySqlConnection(connStr);
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
@@ -192,7 +195,7 @@ namespace DraraTia.Controllers
 
             string connStr = WebConStr.GetConnStr();
             string strSql = "SELECT * FROM server ORDER BY Id";          // 查询SQL
-            MySqlConnection conn = new MySqlConnection(connStr);
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
@@ -249,7 +252,7 @@ namespace DraraTia.Controllers
 
             string connStr = WebConStr.GetConnStr();
             string strSql = "SELECT * FROM plants ORDER BY Id";          // 查询SQL
-            MySqlConnection conn = new MySqlConnection(connStr);
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
@@ -276,13 +279,14 @@ namespace DraraTia.Controllers
         [HttpPost]
         public string saveConfigPlants()
         {
+            if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             int plantNumber = int.Parse(HttpContext.Request.Form["plantNumber"].ToString());
             if (plantNumber == 0)//plantnumber = 0
             {
                 StringBuilder strResult = new StringBuilder();
                 string connStr = WebConStr.GetConnStr();
                 string strSql = "TRUNCATE TABLE plants";
-                MySqlConnection conn = new MySqlConnection(connStr);
+                using MySqlConnection conn = new MySqlConnection(connStr);
                 try
                 {
                     conn.Open();
@@ -319,7 +323,7 @@ namespace DraraTia.Controllers
             //先清空表格，重新写入
             string connStr1 = WebConStr.GetConnStr();
             string strSql1 = "TRUNCATE TABLE plants";
-            MySqlConnection conn1 = new MySqlConnection(connStr1);
+            using MySqlConnection conn1 = new MySqlConnection(connStr1);
             try
             {
                 conn1.Open();

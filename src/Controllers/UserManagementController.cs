@@ -15,12 +15,13 @@ namespace DraraTia.Controllers
         [HttpGet]
         public string readUserInfoData()
         {
+            if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             int colName = 6;
             StringBuilder strInfo = new StringBuilder();
             String strSql = "SELECT Id, username, password, userrights, realname, phone " +
                     "FROM usermanagement ORDER BY Id ";
             String str = WebConStr.GetConnStr();
-            MySqlConnection conn = new MySqlConnection(str);
+            using MySqlConnection conn = new MySqlConnection(str);
             try
             {
                 conn.Open();
@@ -75,11 +76,12 @@ namespace DraraTia.Controllers
         [HttpGet]
         public string createUser(string username, string password, string userrights, string realname, string phone)
         {
+            if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             StringBuilder strInfo = new StringBuilder();
 
             String strSql = "SELECT * FROM usermanagement WHERE username=@username";
             String str = WebConStr.GetConnStr();
-            MySqlConnection conn = new MySqlConnection(str);
+            using MySqlConnection conn = new MySqlConnection(str);
             try
             {
                 conn.Open();
@@ -126,10 +128,11 @@ namespace DraraTia.Controllers
         [HttpGet]
         public string updateUser(string Id, string username, string password, string userrights, string realname, string phone)
         {
+            if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             StringBuilder strInfo = new StringBuilder();
             String strSql = "SELECT * FROM usermanagement WHERE username=@username AND Id<>@Id";
             String str = WebConStr.GetConnStr();
-            MySqlConnection conn = new MySqlConnection(str);
+            using MySqlConnection conn = new MySqlConnection(str);
             try
             {
                 conn.Open();
@@ -177,6 +180,7 @@ namespace DraraTia.Controllers
         [HttpGet]
         public string deleteUser(String Id)
         {
+            if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             if (Id == "1")
             {
                 return "无法删除默认管理员！";
@@ -185,7 +189,7 @@ namespace DraraTia.Controllers
             StringBuilder strInfo = new StringBuilder();
             String strSql = "SELECT * FROM usermanagement WHERE Id=@Id";
             String str = WebConStr.GetConnStr();
-            MySqlConnection conn = new MySqlConnection(str);
+            using MySqlConnection conn = new MySqlConnection(str);
             try
             {
                 conn.Open();
@@ -196,6 +200,7 @@ namespace DraraTia.Controllers
                 conn.Close();
 
                 int rowCount = ds.Tables[0].Rows.Count;
+                if (rowCount == 1 && ds.Tables[0].Rows[0]["Id"].ToString() == "1") return "无法删除默认管理员！";
                 if (rowCount == 1)
                 {
                     string sqlStr1 = "DELETE FROM usermanagement WHERE Id = @Id";

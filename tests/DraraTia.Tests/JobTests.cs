@@ -32,19 +32,34 @@ namespace DraraTia.Tests
             return await res.Content.ReadAsStringAsync();
         }
 
+        // 账户表只留 Id 1 的 admin/a1
+        private static void SeedAdmin()
+        {
+            Sql("TRUNCATE TABLE usermanagement; INSERT INTO usermanagement (username, password, userrights, realname, phone) VALUES ('admin', 'a1', 'admin', '张三', '111')");
+        }
+
+        private async Task<HttpClient> LoggedIn()
+        {
+            SeedAdmin();
+            HttpClient c = factory.CreateClient();
+            Assert.Equal("1", await Post(c, "/Login/UserLogin", "username", "admin", "password", "a1"));
+            return c;
+        }
+
         [Fact]
         public async Task Accounts()
         {
-            Sql("TRUNCATE TABLE usermanagement");
-            HttpClient c = factory.CreateClient();
-            Assert.Equal("-;-;-;-;-;-", await c.GetStringAsync("/UserManagement/readUserInfoData"));
-            Assert.Equal("添加新用户成功！", await c.GetStringAsync("/UserManagement/createUser?username=admin&password=a1&userrights=admin&realname=张三&phone=111"));
+            HttpClient anonymous = factory.CreateClient();
+            Assert.Equal("请先登录！", await anonymous.GetStringAsync("/UserManagement/readUserInfoData"));
+            Assert.Equal("请先登录！", await anonymous.GetStringAsync("/UserManagement/createUser?username=eve&password=e&userrights=admin&realname=E&phone=0"));
+            HttpClient c = await LoggedIn();
             Assert.Equal("添加新用户成功！", await c.GetStringAsync("/UserManagement/createUser?username=bob&password=b1&userrights=user&realname=Bob&phone=222"));
             Assert.Equal("该用户名已经存在！", await c.GetStringAsync("/UserManagement/createUser?username=bob&password=x&userrights=user&realname=X&phone=0"));
             Assert.Equal("修改用户信息成功！", await c.GetStringAsync("/UserManagement/updateUser?Id=2&username=bob2&password=b2&userrights=user&realname=Bob&phone=333"));
             Assert.Equal("用户名冲突！", await c.GetStringAsync("/UserManagement/updateUser?Id=2&username=admin&password=b2&userrights=user&realname=Bob&phone=333"));
             Assert.Equal("1;1;admin;a1;admin;张三;111\r\n2;2;bob2;b2;user;Bob;333", await c.GetStringAsync("/UserManagement/readUserInfoData"));
             Assert.Equal("无法删除默认管理员！", await c.GetStringAsync("/UserManagement/deleteUser?Id=1"));
+            Assert.Equal("无法删除默认管理员！", await c.GetStringAsync("/UserManagement/deleteUser?Id=01"));
             Assert.Equal("删除用户成功！", await c.GetStringAsync("/UserManagement/deleteUser?Id=2"));
             Assert.Equal("用户Id不存在！", await c.GetStringAsync("/UserManagement/deleteUser?Id=2"));
         }
@@ -52,13 +67,14 @@ namespace DraraTia.Tests
         [Fact]
         public async Task LoginAndLogout()
         {
-            Sql("TRUNCATE TABLE usermanagement");
+            SeedAdmin();
             HttpClient c = factory.CreateClient();
-            await c.GetStringAsync("/UserManagement/createUser?username=admin&password=a1&userrights=admin&realname=张三&phone=111");
             Assert.Equal("0", await c.GetStringAsync("/Login/LoginValidation"));
             Assert.Equal("用户名不存在!", await Post(c, "/Login/UserLogin", "username", "nobody", "password", "a1"));
             Assert.Equal("密码错误！", await Post(c, "/Login/UserLogin", "username", "admin", "password", "wrong"));
-            Assert.Equal("1", await Post(c, "/Login/UserLogin", "username", "admin", "password", "a1"));
+            HttpResponseMessage res = await c.PostAsync("/Login/UserLogin", new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "admin", ["password"] = "a1" }));
+            Assert.Equal("1", await res.Content.ReadAsStringAsync());
+            Assert.Contains("samesite=strict", string.Join(";", res.Headers.GetValues("Set-Cookie")));
             Assert.Equal("admin;a1;admin;张三;111;distributor;/Default.html", await c.GetStringAsync("/Login/LoginValidation"));
             Assert.Equal("/Default.html", await c.GetStringAsync("/Login/UserLogout"));
             Assert.Equal("0", await c.GetStringAsync("/Login/LoginValidation"));
@@ -67,9 +83,13 @@ namespace DraraTia.Tests
         [Fact]
         public async Task LoginHandOver()
         {
+            SeedAdmin();
             HttpClient c = factory.CreateClient();
-            Assert.Equal("1", await Post(c, "/Login/CheckLoginLevel", "username", "u", "password", "p", "userrights", "r", "realname", "n", "phone", "9", "sc", "s", "lk", "/x.html"));
-            Assert.Equal("u;p;r;n;9;s;/x.html", await c.GetStringAsync("/Login/LoginValidation"));
+            Assert.Equal("0", await Post(c, "/Login/CheckLoginLevel", "username", "admin", "password", "x", "userrights", "admin", "realname", "n", "phone", "9", "sc", "s", "lk", "/x.html"));
+            Assert.Equal("0", await Post(c, "/Login/CheckLoginLevel", "username", "admin", "password", "a1", "userrights", "root", "realname", "n", "phone", "9", "sc", "s", "lk", "/x.html"));
+            Assert.Equal("0", await c.GetStringAsync("/Login/LoginValidation"));
+            Assert.Equal("1", await Post(c, "/Login/CheckLoginLevel", "username", "admin", "password", "a1", "userrights", "admin", "realname", "n", "phone", "9", "sc", "s", "lk", "/x.html"));
+            Assert.Equal("admin;a1;admin;n;9;s;/x.html", await c.GetStringAsync("/Login/LoginValidation"));
         }
 
         [Fact]
@@ -89,7 +109,8 @@ namespace DraraTia.Tests
         [Fact]
         public async Task Plants()
         {
-            HttpClient c = factory.CreateClient();
+            Assert.Equal("请先登录！", await Post(factory.CreateClient(), "/ProductLine/saveConfigPlants", "plantNumber", "0"));
+            HttpClient c = await LoggedIn();
             Assert.Equal("工厂配置成功！", await Post(c, "/ProductLine/saveConfigPlants", "plantNumber", "2", "plantName1", "P1", "plantName2", "P2"));
             Assert.Equal("[{\"Id\":\"1\",\"plantname\":\"P1\"},{\"Id\":\"2\",\"plantname\":\"P2\"}]", await c.GetStringAsync("/ProductLine/loadPlants"));
             Assert.Equal("工厂配置已清空！", await Post(c, "/ProductLine/saveConfigPlants", "plantNumber", "0"));
@@ -99,7 +120,8 @@ namespace DraraTia.Tests
         [Fact]
         public async Task ProductLines()
         {
-            HttpClient c = factory.CreateClient();
+            Assert.Equal("请先登录！", await Post(factory.CreateClient(), "/ProductLine/updateProductLines", "lineNumber", "0"));
+            HttpClient c = await LoggedIn();
             Assert.Equal("产线配置成功！", await Post(c, "/ProductLine/updateProductLines", "lineNumber", "1",
                 "productLineName1", "L1", "productLineIP1", "127.0.0.1", "productLinePort1", "502", "productLinePlant1", "P1"));
             Assert.Equal("[{\"Id\":\"1\",\"productlinename\":\"L1\",\"ipaddress\":\"127.0.0.1\",\"portnumber\":\"502\",\"plantname\":\"P1\"}]",
@@ -111,7 +133,8 @@ namespace DraraTia.Tests
         [Fact]
         public async Task LineServer()
         {
-            HttpClient c = factory.CreateClient();
+            Assert.Equal("请先登录！", await Post(factory.CreateClient(), "/ProductLine/saveConfigServer", "terminalIP", "127.0.0.1", "terminalPort", "9000"));
+            HttpClient c = await LoggedIn();
             Assert.Equal("产线服务器配置成功！", await Post(c, "/ProductLine/saveConfigServer", "terminalIP", "127.0.0.1", "terminalPort", "9000"));
             Assert.Equal("[{\"Id\":\"1\",\"ipaddress\":\"127.0.0.1\",\"portnumber\":\"9000\"}]", await c.GetStringAsync("/ProductLine/loadServer"));
         }
@@ -119,7 +142,7 @@ namespace DraraTia.Tests
         [Fact]
         public async Task Entrance()
         {
-            HttpClient c = factory.CreateClient();
+            HttpClient c = await LoggedIn();
             await Post(c, "/ProductLine/saveConfigServer", "terminalIP", "127.0.0.2", "terminalPort", "9001");
             await Post(c, "/ProductLine/updateProductLines", "lineNumber", "2",
                 "productLineName1", "L1", "productLineIP1", "127.0.0.1", "productLinePort1", "502", "productLinePlant1", "P1",
