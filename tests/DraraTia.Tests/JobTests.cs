@@ -62,6 +62,8 @@ namespace DraraTia.Tests
             Assert.Equal("无法删除默认管理员！", await c.GetStringAsync("/UserManagement/deleteUser?Id=01"));
             Assert.Equal("删除用户成功！", await c.GetStringAsync("/UserManagement/deleteUser?Id=2"));
             Assert.Equal("用户Id不存在！", await c.GetStringAsync("/UserManagement/deleteUser?Id=2"));
+            Sql("TRUNCATE TABLE usermanagement");
+            Assert.Equal("-;-;-;-;-;-", await c.GetStringAsync("/UserManagement/readUserInfoData"));
         }
 
         [Fact]
