@@ -58,10 +58,10 @@ namespace DraraTia.Controllers
                 string strIP = "productLineIP" + j;
                 string strPort = "productLinePort" + j;
                 string strPlant = "productLinePlant" + j;
-                strConfig[i, 0] = (string)HttpContext.Request.Form[strName];
-                strConfig[i, 1] = (string)HttpContext.Request.Form[strIP];
-                strConfig[i, 2] = (string)HttpContext.Request.Form[strPort];
-                strConfig[i, 3] = (string)HttpContext.Request.Form[strPlant];
+                strConfig[i, 0] = HttpContext.Request.Form[strName];
+                strConfig[i, 1] = HttpContext.Request.Form[strIP];
+                strConfig[i, 2] = HttpContext.Request.Form[strPort];
+                strConfig[i, 3] = HttpContext.Request.Form[strPlant];
             }
 
             string connStr1 = WebConStr.GetConnStr();
@@ -118,8 +118,8 @@ namespace DraraTia.Controllers
         {
             if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             StringBuilder strRes = new StringBuilder();
-            string terminalIP = (string)HttpContext.Request.Form["terminalIP"];
-            string terminalPort = (string)HttpContext.Request.Form["terminalPort"];
+            string terminalIP = HttpContext.Request.Form["terminalIP"];
+            string terminalPort = HttpContext.Request.Form["terminalPort"];
 
             string connStr = WebConStr.GetConnStr();
             string strSql = "TRUNCATE TABLE server";
@@ -314,7 +314,7 @@ namespace DraraTia.Controllers
             {
                 string j = (i + 1).ToString();
                 string strName = "plantName" + j;
-                strConfig[i] = (string)HttpContext.Request.Form[strName];
+                strConfig[i] = HttpContext.Request.Form[strName];
             }
 
             StringBuilder strRes = new StringBuilder();
