@@ -42,8 +42,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                string strErr = e.Message;
-                strResult.Append(strErr);
+                strResult.Append(e.Message);
             }
 
             return strResult.ToString();
@@ -105,8 +104,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                string strErr = e.Message;
-                strResult.Append(strErr);
+                strResult.Append(e.Message);
             }
 
             return strResult.ToString();

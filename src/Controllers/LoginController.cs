@@ -138,8 +138,7 @@ namespace DraraTia.Controllers
             String strResult;
             string connStr = WebConStr.GetConnStr();
             using MySqlConnection conn = new MySqlConnection(connStr);
-            string strSql = "";
-            strSql = "SELECT Id FROM realdata ORDER BY Id DESC LIMIT 1";
+            string strSql = "SELECT Id FROM realdata ORDER BY Id DESC LIMIT 1";
             string strTime1 = "";
             string strTime2 = "";
             string strTime3 = "";
@@ -185,8 +184,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                String strErr = e.Message;
-                strResult = strErr;
+                strResult = e.Message;
             }
             return strResult;
         }

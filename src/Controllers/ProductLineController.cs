@@ -42,8 +42,7 @@ namespace DraraTia.Controllers
                 }
                 catch (Exception e)
                 {
-                    string strErr = e.Message;
-                    strRes.Append(strErr);
+                    strRes.Append(e.Message);
                 }
                 return strRes.ToString();
             }
@@ -106,8 +105,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                string strErr = e.Message;
-                strRes.Append(strErr);
+                strRes.Append(e.Message);
             }
             return strRes.ToString();
         }
@@ -150,8 +148,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                string strErr = e.Message;
-                strRes.Append(strErr);
+                strRes.Append(e.Message);
             }
             return strRes.ToString();
         }
@@ -180,8 +177,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                string strErr = e.Message;
-                strResult.Append(strErr);
+                strResult.Append(e.Message);
             }
 
             return strResult.ToString();
@@ -212,8 +208,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                string strErr = e.Message;
-                strResult.Append(strErr);
+                strResult.Append(e.Message);
             }
 
             return strResult.ToString();
@@ -269,8 +264,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                string strErr = e.Message;
-                strResult.Append(strErr);
+                strResult.Append(e.Message);
             }
 
             return strResult.ToString();
@@ -299,8 +293,7 @@ namespace DraraTia.Controllers
                 }
                 catch (Exception e)
                 {
-                    string strErr = e.Message;
-                    strResult.Append(strErr);
+                    strResult.Append(e.Message);
                 }
                 return strResult.ToString();
             }
@@ -360,8 +353,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception e)
             {
-                string strErr = e.Message;
-                strRes.Append(strErr);
+                strRes.Append(e.Message);
             }
 
             return strRes.ToString();

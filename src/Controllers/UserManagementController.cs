@@ -66,8 +66,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception ex)
             {
-                String strTemp = ex.Message;
-                strInfo.Append(strTemp);
+                strInfo.Append(ex.Message);
             }
             return strInfo.ToString();
         }
@@ -118,8 +117,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception ex)
             {
-                String strTemp = ex.Message;
-                strInfo.Append(strTemp);
+                strInfo.Append(ex.Message);
             }
             return strInfo.ToString();
         }
@@ -170,8 +168,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception ex)
             {
-                String strTemp = ex.Message;
-                strInfo.Append(strTemp);
+                strInfo.Append(ex.Message);
             }
             return strInfo.ToString();
         }
@@ -222,8 +219,7 @@ namespace DraraTia.Controllers
             }
             catch (Exception ex)
             {
-                String strTemp = ex.Message;
-                strInfo.Append(strTemp);
+                strInfo.Append(ex.Message);
             }
             return strInfo.ToString();
         }
