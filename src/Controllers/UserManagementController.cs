@@ -16,12 +16,12 @@ namespace DraraTia.Controllers
         public string readUserInfoData()
         {
             if (HttpContext.Session.GetString("username") == null) return "请先登录！";
-            int colName = 6;
+            int colNumber = 6;
             StringBuilder strInfo = new StringBuilder();
             String strSql = "SELECT Id, username, password, userrights, realname, phone " +
                     "FROM usermanagement ORDER BY Id ";
-            String str = WebConStr.GetConnStr();
-            using MySqlConnection conn = new MySqlConnection(str);
+            String connStr = WebConStr.GetConnStr();
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
@@ -35,10 +35,10 @@ namespace DraraTia.Controllers
                 int rowCount = ds.Tables[0].Rows.Count;
                 if (rowCount == 0)
                 {
-                    for (k = 0; k < colName; k++)
+                    for (k = 0; k < colNumber; k++)
                     {
                         strInfo.Append("-");
-                        if (k != colName - 1)
+                        if (k != colNumber - 1)
                         {
                             strInfo.Append(";");
                         }
@@ -79,8 +79,8 @@ namespace DraraTia.Controllers
             StringBuilder strInfo = new StringBuilder();
 
             String strSql = "SELECT * FROM usermanagement WHERE username=@username";
-            String str = WebConStr.GetConnStr();
-            using MySqlConnection conn = new MySqlConnection(str);
+            String connStr = WebConStr.GetConnStr();
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
@@ -129,8 +129,8 @@ namespace DraraTia.Controllers
             if (HttpContext.Session.GetString("username") == null) return "请先登录！";
             StringBuilder strInfo = new StringBuilder();
             String strSql = "SELECT * FROM usermanagement WHERE username=@username AND Id<>@Id";
-            String str = WebConStr.GetConnStr();
-            using MySqlConnection conn = new MySqlConnection(str);
+            String connStr = WebConStr.GetConnStr();
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
@@ -185,8 +185,8 @@ namespace DraraTia.Controllers
 
             StringBuilder strInfo = new StringBuilder();
             String strSql = "SELECT * FROM usermanagement WHERE Id=@Id";
-            String str = WebConStr.GetConnStr();
-            using MySqlConnection conn = new MySqlConnection(str);
+            String connStr = WebConStr.GetConnStr();
+            using MySqlConnection conn = new MySqlConnection(connStr);
             try
             {
                 conn.Open();
