@@ -139,9 +139,9 @@ namespace DraraTia.Controllers
             string connStr = WebConStr.GetConnStr();
             using MySqlConnection conn = new MySqlConnection(connStr);
             string strSql = "SELECT Id FROM realdata ORDER BY Id DESC LIMIT 1";
-            string strTime1 = "";
-            string strTime2 = "";
-            string strTime3 = "";
+            string strId1 = "";
+            string strId2 = "";
+            string strId3 = "";
             try
             {
                 conn.Open();
@@ -150,10 +150,10 @@ namespace DraraTia.Controllers
                 sda1.Fill(myDataSet1);
                 conn.Close();
                 int iResult1 = myDataSet1.Tables[0].Rows.Count;
-                if (iResult1 <= 0) strTime1 = "no Data";
+                if (iResult1 <= 0) strId1 = "no Data";
                 else
                 {
-                    strTime1 = myDataSet1.Tables[0].Rows[0][0].ToString();
+                    strId1 = myDataSet1.Tables[0].Rows[0][0].ToString();
                 }
                 delay_ms(500);
                 conn.Open();
@@ -162,10 +162,10 @@ namespace DraraTia.Controllers
                 sda2.Fill(myDataSet2);
                 conn.Close();
                 int iResult2 = myDataSet2.Tables[0].Rows.Count;
-                if (iResult2 <= 0) strTime2 = "no Data";
+                if (iResult2 <= 0) strId2 = "no Data";
                 else
                 {
-                    strTime2 = myDataSet2.Tables[0].Rows[0][0].ToString();
+                    strId2 = myDataSet2.Tables[0].Rows[0][0].ToString();
                 }
                 delay_ms(500);
                 conn.Open();
@@ -174,12 +174,12 @@ namespace DraraTia.Controllers
                 sda3.Fill(myDataSet3);
                 conn.Close();
                 int iResult3 = myDataSet3.Tables[0].Rows.Count;
-                if (iResult3 <= 0) strTime3 = "no Data";
+                if (iResult3 <= 0) strId3 = "no Data";
                 else
                 {
-                    strTime3 = myDataSet3.Tables[0].Rows[0][0].ToString();
+                    strId3 = myDataSet3.Tables[0].Rows[0][0].ToString();
                 }
-                if ((strTime1.Equals(strTime2)) && (strTime2.Equals(strTime3))) strResult = "0";
+                if ((strId1.Equals(strId2)) && (strId2.Equals(strId3))) strResult = "0";
                 else strResult = "1";
             }
             catch (Exception e)
